@@ -285,7 +285,7 @@ namespace SnowLyricsApp
             // the first page shows populated values without animation.
             BuildLayout();
             SyncFromHost();
-            SwitchTab("Presets", smooth: false);
+            SwitchTab("Presets", animate: false);
 
             // 250 ms gives four status refreshes per second while visible.
             _statusTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(250) };
