@@ -8,8 +8,9 @@ namespace SnowLyricsApp
 {
     /// <summary>
     /// As a value type, each copy is independent; changing one leaves others unchanged.
+    /// Public so that the tests (which cannot be friend assemblies under Mono) can build samples.
     /// </summary>
-    internal struct BackdropSampleResult
+    public struct BackdropSampleResult
     {
         public bool Valid;
         public string Tone;

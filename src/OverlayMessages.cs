@@ -6,7 +6,7 @@ using System.Web.Script.Serialization;
 namespace SnowLyricsApp
 {
     /// <summary>宿主发给网页皮肤的 JSON 消息（字段名即皮肤脚本读取的名字），以及背景感知的状态文字。</summary>
-    internal static class OverlayMessages
+    public static class OverlayMessages
     {
         /// <summary>原样发给皮肤的显示选项（AppConfig 的属性名）。</summary>
         public static readonly string[] DisplayFields =

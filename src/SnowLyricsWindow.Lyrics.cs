@@ -106,18 +106,21 @@ namespace SnowLyricsApp
             }, TaskScheduler.FromCurrentSynchronizationContext());
         }
 
-        /// <summary>为当前歌曲取歌词（skipCache 为 true 时绕过缓存重新下载）。</summary>
+        /// <summary>
+        /// 为当前歌曲取歌词（skipCache 为 true 时绕过缓存重新下载）。取回时歌曲已经换了就丢弃；
+        /// 没取到时保留已有歌词。
+        /// </summary>
         public async void FetchLyrics(bool skipCache)
         {
-            if (!_playing.HasSong || _fetching) return;
-            _fetching = true;
+            if (!_playing.HasSong) return;
             string title = _playing.Title, artist = _playing.Artist;
-            try
-            {
-                LyricDocument doc = await _engine.FetchAsync(title, artist, Config.PreferredSource ?? "Kugou", skipCache);
-                if (title == _playing.Title && artist == _playing.Artist) SetLyrics(doc);
-            }
-            finally { _fetching = false; }
+            _fetching = true;
+            LyricDocument doc = null;
+            try { doc = await _engine.FetchAsync(title, artist, Config.PreferredSource ?? "Kugou", skipCache); }
+            catch { }
+            if (title != _playing.Title || artist != _playing.Artist) return;
+            _fetching = false;
+            if (doc != null) SetLyrics(doc);
         }
 
         private void SetLyrics(LyricDocument doc)
