@@ -362,9 +362,9 @@ namespace SnowLyricsApp
             if (_weightRadios.TryGetValue((cfg.FontWeight > 0 ? cfg.FontWeight : 500).ToString(), out RadioButton? weightBtn)) weightBtn.IsChecked = true;
 
             // Unlike the other groups, an unmatched palette key unchecks every palette radio. With
-            // custom colors off the key is always "Skin". With them on it is the theme, defaulting
-            // to "Ice".
-            if (_paletteRadios.TryGetValue(cfg.UseCustomColors ? cfg.Theme ?? "Ice" : "Skin", out RadioButton? paletteBtn))
+            // custom colors off the key is the chosen palette, defaulting to "Skin". With them on it
+            // is the theme, defaulting to "Ice".
+            if (_paletteRadios.TryGetValue(cfg.UseCustomColors ? cfg.Theme ?? "Ice" : cfg.Palette ?? "Skin", out RadioButton? paletteBtn))
                 paletteBtn.IsChecked = true;
             else foreach (RadioButton btn in _paletteRadios.Values) btn.IsChecked = false;
 

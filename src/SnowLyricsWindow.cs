@@ -56,6 +56,7 @@ namespace SnowLyricsApp
         {
             _hwnd = new WindowInteropHelper(this).Handle;
             Win32Helper.EnableFullGlass(_hwnd);
+            HwndSource.FromHwnd(_hwnd).CompositionTarget.BackgroundColor = Colors.Transparent;
             Win32Helper.SetClickThrough(_hwnd, Config.Locked);
             HwndSource.FromHwnd(_hwnd).AddHook(WndProc);
             uint mods = Win32Helper.MOD_CONTROL | Win32Helper.MOD_ALT | Win32Helper.MOD_NOREPEAT;
