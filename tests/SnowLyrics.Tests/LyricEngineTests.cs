@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -124,6 +125,29 @@ namespace SnowLyrics.Tests
             Assert.Equal("拖进来的歌词", engine.Cache.Load("夜曲", "某人").Lines[0].Text);
             File.WriteAllText(file, "没有时间");
             Assert.Null(engine.BindLrcFile(file, "别的歌", "某人"));
+        }
+
+        private sealed class FailingProvider : ILyricProvider
+        {
+            public string Name => "Down";
+            public Task<List<LyricCandidateInfo>> SearchAsync(string keyword) => throw new System.Net.WebException("down");
+            public Task<LyricDocument> DownloadAsync(LyricCandidateInfo candidate) => throw new System.Net.WebException("down");
+        }
+
+        [Fact]
+        public async Task AFailingSourceDoesNotStopTheOthers()
+        {
+            var engine = NewEngine();
+            engine.Kugou = new FailingProvider();
+            Assert.Equal(new[] { "网易云" }, (await engine.SearchCandidatesAsync("雪夜")).Select(c => c.Source).ToArray());
+            Assert.Equal("NetEase", (await engine.FetchAsync("雪夜", "林晚", "Folia", false)).Source);
+            Assert.Null(await engine.FetchAsync("雪夜", "林晚", "Kugou", true));
+        }
+
+        [Fact]
+        public void KrcWithoutItsHeaderIsRejected()
+        {
+            Assert.Throws<InvalidDataException>(() => LyricParser.DecodeKrc(Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes("lrc1xxxxxx"))));
         }
     }
 }
