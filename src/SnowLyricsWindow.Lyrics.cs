@@ -180,13 +180,10 @@ namespace SnowLyricsApp
             SendClock();
         }
 
-        public async System.Threading.Tasks.Task<List<LyricCandidateInfo>> SearchLyricCandidatesAsync(string keyword)
-        {
-            return await _engine.SearchCandidatesAsync(keyword);
-        }
+        public Task<List<LyricCandidateInfo>> SearchLyricCandidatesAsync(string keyword) => _engine.SearchCandidatesAsync(keyword);
 
         /// <summary>下载候选，设为当前歌词并写入当前歌曲的缓存；没有时间轴歌词时返回 false。</summary>
-        public async System.Threading.Tasks.Task<bool> ApplyLyricCandidateAsync(LyricCandidateInfo candidate)
+        public async Task<bool> ApplyLyricCandidateAsync(LyricCandidateInfo candidate)
         {
             string title = _playing.HasSong ? _playing.Title : candidate.Title;
             string artist = _playing.HasSong ? _playing.Artist : candidate.Artist;

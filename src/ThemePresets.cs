@@ -13,8 +13,6 @@ namespace SnowLyricsApp
     /// </summary>
     public static class ThemePresets
     {
-        public static readonly string[] BuiltInNames = { "莫奈极光无框", "晴空窗景电影感", "清墨浅底", "森系暖阳", "落日余晖", "镜台灵魂出窍", "赛博霓虹夜", "绘光香槟舞台" };
-
         /// <summary>主题文件保存的外观字段（皮肤、配色渐变、字体、字号与动效）。</summary>
         public static readonly string[] ThemeFields =
         {
@@ -25,8 +23,6 @@ namespace SnowLyricsApp
         };
 
         public const string Extension = ".snowtheme";
-
-        public static bool IsBuiltIn(string name) => BuiltInNames.Contains(name);
 
         /// <summary>套用一套内置预设；未知名称返回 false 且不改动配置。</summary>
         public static bool ApplyBuiltIn(AppConfig c, string name)
