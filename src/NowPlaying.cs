@@ -84,10 +84,10 @@ namespace SnowLyricsApp
             _markTime = _now();
         }
 
-        /// <summary>按播放器界面上的进度对齐时钟。</summary>
+        /// <summary>按播放器界面上的进度对齐时钟：读到进度即算已同步，与时钟相差超过 1.2 秒才改时钟。</summary>
         public void SyncFromPlayer(double seconds)
         {
-            Seek(seconds);
+            if (Math.Abs(seconds - Elapsed()) > 1.2) Seek(seconds);
             UiSynced = true;
         }
 
@@ -110,9 +110,12 @@ namespace SnowLyricsApp
             return idx;
         }
 
-        public string TimeDisplay()
+        public string TimeDisplay() => FormatTime(Position);
+
+        /// <summary>秒数显示为 mm:ss.f：先取到十分之一秒再拆分钟和秒，59.96 秒显示为 01:00.0。</summary>
+        public static string FormatTime(double seconds)
         {
-            double p = Math.Max(0, Position);
+            double p = Math.Round(Math.Max(0, seconds), 1);
             return string.Format("{0:00}:{1:00.0}", (int)(p / 60), p % 60);
         }
 

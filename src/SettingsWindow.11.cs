@@ -153,7 +153,7 @@ namespace SnowLyricsApp
                 for (int i = 0; i < lines.Count; i++)
                 {
                     var row = new Border { CornerRadius = new CornerRadius(6), Padding = new Thickness(8, 4, 8, 4), Cursor = Cursors.Hand, Background = Brushes.Transparent };
-                    var text = MakeLabel(string.Format("{0:00}:{1:00.0}  {2}", (int)(lines[i].Start / 60), lines[i].Start % 60, lines[i].Text), 12.5, "Ink2Brush", FontWeights.Normal);
+                    var text = MakeLabel(NowPlaying.FormatTime(lines[i].Start) + "  " + lines[i].Text, 12.5, "Ink2Brush", FontWeights.Normal);
                     row.Child = text;
                     var ctx = new LyricRowContext { idx = i, row = row, Owner = this };
                     row.MouseEnter += ctx.OnRowMouseEnter;
@@ -175,7 +175,8 @@ namespace SnowLyricsApp
                 _lyricRowTexts[i].SetResourceReference(TextBlock.ForegroundProperty, active ? "AccentBrush" : "Ink2Brush");
                 _lyricRowTexts[i].FontWeight = active ? FontWeights.SemiBold : FontWeights.Normal;
             }
-            if (cur >= 0 && cur < _lyricRowBorders.Count) _lyricRowBorders[cur].BringIntoView();
+            if (cur >= 0 && cur < _lyricRowBorders.Count)
+                _lyricListScroll.ScrollToVerticalOffset(_lyricRowBorders[cur].TranslatePoint(new Point(0, 0), _lyricListStack).Y - (_lyricListScroll.ViewportHeight - _lyricRowBorders[cur].ActualHeight) / 2);
         }
 
         /// <summary>没有检索在进行、且输入框或当前歌曲有文字时按钮可用；输入框为空时显示占位提示。</summary>

@@ -101,7 +101,7 @@ namespace SnowLyricsApp
             }).ContinueWith(t =>
             {
                 _uiSyncBusy = false;
-                if (t.Result.HasValue && song == _playing.Title && Math.Abs(t.Result.Value - (_playing.Position - _playing.Offset)) > 1.2)
+                if (t.Result.HasValue && song == _playing.Title)
                     _playing.SyncFromPlayer(t.Result.Value);
             }, TaskScheduler.FromCurrentSynchronizationContext());
         }

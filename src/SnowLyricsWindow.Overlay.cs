@@ -15,6 +15,7 @@ namespace SnowLyricsApp
         private WebView2 _web;
         private bool _webReady;
         private string _loadedSkin;
+        private string _pendingNotice;
         private DispatcherTimer _guardTimer, _backdropTimer, _audioTimer;
         private MMDevice _audioDevice;
         private BackdropSampleResult? _backdrop;
@@ -38,7 +39,7 @@ namespace SnowLyricsApp
                     _web.CoreWebView2.SetVirtualHostNameToFolderMapping(VirtualHost, AppDir, CoreWebView2HostResourceAccessKind.Allow);
                     _web.CoreWebView2.Settings.AreDefaultContextMenusEnabled = false;
                     _web.CoreWebView2.WebMessageReceived += OnWebMessage;
-                    _web.CoreWebView2.NavigationCompleted += (s2, e2) => { _webReady = true; ApplyOverlayConfig(); SendLyrics(); SendClock(); };
+                    _web.CoreWebView2.NavigationCompleted += (s2, e2) => { _webReady = true; ApplyOverlayConfig(); SendLyrics(); SendClock(); if (_pendingNotice != null) ShowNotice(_pendingNotice); _pendingNotice = null; };
                     LoadSkin();
                 }
                 catch (Exception ex) { System.Windows.MessageBox.Show("WebView2 运行时不可用：" + ex.Message, "SnowLyrics"); }
@@ -80,7 +81,12 @@ namespace SnowLyricsApp
 
         private void SendClock() => Post(OverlayMessages.Clock(_playing.Position, _playing.Playing));
 
-        private void ShowNotice(string text) => Post(OverlayMessages.Of("notice", "text", text));
+        /// <summary>页面还在载入（如刚换皮肤）时先留着提示，载入完再发。</summary>
+        private void ShowNotice(string text)
+        {
+            if (_webReady) Post(OverlayMessages.Of("notice", "text", text));
+            else _pendingNotice = text;
+        }
 
         public void Flash3dAlignGuide() => Post(OverlayMessages.Of("guide", "ms", 1200));
 

@@ -38,16 +38,21 @@ namespace SnowLyrics.Tests
         };
 
         [Fact]
-        public void NewSongResetsClockAndOffset()
+        public void PlayerReadingMarksSyncedAndNewSongResetsClockOffsetAndSync()
         {
             var np = NewClock();
             Assert.True(np.Update("雪夜", "林晚"));
             _now = 30;
             np.StepOffset(0.5);
             Assert.Equal(30.5, np.Position, 6);
+            np.SyncFromPlayer(31);
+            Assert.True(np.UiSynced);
+            Assert.Equal(30.5, np.Position, 6);
+            np.SyncFromPlayer(40);
+            Assert.Equal(40.5, np.Position, 6);
             Assert.False(np.Update("雪夜", "林晚"));
             Assert.True(np.Update("夜曲", "某人"));
-            Assert.Equal((0.0, 0.0), (np.Position, np.Offset));
+            Assert.Equal((0.0, 0.0, false), (np.Position, np.Offset, np.UiSynced));
         }
 
         [Fact]
@@ -62,6 +67,8 @@ namespace SnowLyrics.Tests
             np.StepOffset(0.5);
             Assert.Equal(9.5, np.Position, 6);
             Assert.Equal("00:09.5", np.TimeDisplay());
+            _now = 60.47;
+            Assert.Equal("01:00.0", np.TimeDisplay());
         }
 
         [Fact]
