@@ -165,6 +165,7 @@ namespace SnowLyricsApp
                 var dior = new Path
                 {
                     Data = Geometry.Parse(diorGeom),
+                    Stretch = Stretch.Fill,
                     StrokeThickness = 1.0,
                     VerticalAlignment = VerticalAlignment.Bottom,
                     Height = 30.0

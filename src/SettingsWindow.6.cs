@@ -308,11 +308,7 @@ namespace SnowLyricsApp
             var shadow3dSeg = MakeSegmentedControl(opts3d, "Shadow3dStyleGroup", _shadow3dStyleRadios, delegate(string m)
             {
                 _host.Config.Shadow3dStyle = m;
-                _host.ApplyAndSaveFromSettings(null);
-                if (_run3dShadowDepthVal != null)
-                {
-                    _run3dShadowDepthVal.Text = shadow3dLabelMap.ContainsKey(m) ? shadow3dLabelMap[m] : m;
-                }
+                _host.ApplyAndSaveFromSettings("3D 投影：" + (shadow3dLabelMap.ContainsKey(m) ? shadow3dLabelMap[m] : m));
             }, false, true);
             scene3dStack.Children.Add(MakeFormRow("空间投影风格", shadow3dSeg, 10));
 
