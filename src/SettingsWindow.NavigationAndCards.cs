@@ -7,7 +7,7 @@ namespace SnowLyricsApp
 {
     public partial class SettingsWindow : Window
     {
-        // ViewBox 第四轮：focus-row——摘要值行的 hover 高亮态 + 点击跳对应 Tab
+        // 摘要值行的 hover 高亮态 + 点击跳对应 Tab
         private System.Windows.Controls.Border MakeSummaryRow(string label, string targetTab, out System.Windows.Controls.TextBlock valTb)
         {
             var row = new System.Windows.Controls.Border
@@ -199,11 +199,11 @@ namespace SnowLyricsApp
             if (_activeTab == key) return;
             _activeTab = key;
 
-            // ViewBox 第四轮：切 Tab 通常因点了导航/按钮，从该页顶部开始看最直观——滚动条弹回顶部
+            // 切 Tab 通常因点了导航/按钮，从该页顶部开始看最直观——滚动条弹回顶部
             if (_pageScrolls.TryGetValue(key, out var sv) && sv != null) sv.ScrollToTop();
             else if (_mainPageScroll != null) _mainPageScroll.ScrollToTop();
 
-            // ViewBox 第六轮：页头大标题同步到当前 Tab，产品感随导航切换而变化
+            // 页头大标题同步到当前 Tab，产品感随导航切换而变化
             if (_tabTitles.TryGetValue(key, out var ttl)) _lblPageTitle.Text = ttl;
             if (_lblPageSub != null && _tabSubs.TryGetValue(key, out var ssb)) _lblPageSub.Text = ssb;
 
@@ -510,7 +510,7 @@ namespace SnowLyricsApp
             var btn = new System.Windows.Controls.Button
             {
                 Content = nav,
-                // 新主题：导航按钮统一走 NavButtonStyle（选中态反白由 Tag="Active" 驱动）
+                // 导航按钮统一走 NavButtonStyle（选中态反白由 Tag="Active" 驱动）
                 Style = (Style)FindResource("NavButtonStyle")
             };
             // Clicks always animate. Programmatic callers can pass false to SwitchTab to skip the

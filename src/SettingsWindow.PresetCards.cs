@@ -285,7 +285,7 @@ namespace SnowLyricsApp
         }
 
         // =============================================================
-        // 「预设皮肤」推荐卡片（MC2：场景缩放拟真小框 + 色标 + 数码 Badge + 一键应用）
+        // 「预设皮肤」推荐卡片（场景缩放拟真小框 + 色标 + 数码 Badge + 一键应用）
         // =============================================================
         private Border MakeRecommendedPresetCard(string presetName, string badgeText, string desc,
                                                  string c1Key, string c2Key, string sceneKind, double tiltDeg)
