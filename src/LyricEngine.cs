@@ -75,7 +75,7 @@ namespace SnowLyricsApp
             return new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.DeserializeObject(text);
         }
 
-        public static string Q(string s) => Uri.EscapeDataString(s ?? "");
+        public static string Escape(string s) => Uri.EscapeDataString(s ?? "");
 
         public static object Get(object obj, params string[] path)
         {
@@ -104,7 +104,7 @@ namespace SnowLyricsApp
 
         public async Task<List<LyricCandidateInfo>> SearchAsync(string keyword)
         {
-            object root = await LyricHttp.GetJsonAsync("http://krcs.kugou.com/search?ver=1&man=yes&client=mobi&keyword=" + LyricHttp.Q(keyword) + "&duration=&hash=").ConfigureAwait(false);
+            object root = await LyricHttp.GetJsonAsync("http://krcs.kugou.com/search?ver=1&man=yes&client=mobi&keyword=" + LyricHttp.Escape(keyword) + "&duration=&hash=").ConfigureAwait(false);
             var list = new List<LyricCandidateInfo>();
             foreach (object c in (LyricHttp.Get(root, "candidates") as object[]) ?? new object[0])
             {
@@ -120,7 +120,7 @@ namespace SnowLyricsApp
 
         public async Task<LyricDocument> DownloadAsync(LyricCandidateInfo c)
         {
-            object root = await LyricHttp.GetJsonAsync("http://lyrics.kugou.com/download?ver=1&client=pc&id=" + LyricHttp.Q(c.Id) + "&accesskey=" + LyricHttp.Q(c.AccessKey) + "&fmt=krc&charset=utf8").ConfigureAwait(false);
+            object root = await LyricHttp.GetJsonAsync("http://lyrics.kugou.com/download?ver=1&client=pc&id=" + LyricHttp.Escape(c.Id) + "&accesskey=" + LyricHttp.Escape(c.AccessKey) + "&fmt=krc&charset=utf8").ConfigureAwait(false);
             string content = LyricHttp.Str(root, "content");
             var doc = new LyricDocument { Title = c.Title, Artist = c.Artist, Source = Name };
             if (content.Length > 0) doc.Lines = LyricParser.ParseKrc(LyricParser.DecodeKrc(content));
@@ -134,7 +134,7 @@ namespace SnowLyricsApp
 
         public async Task<List<LyricCandidateInfo>> SearchAsync(string keyword)
         {
-            object root = await LyricHttp.GetJsonAsync("https://music.163.com/api/search/get/web?s=" + LyricHttp.Q(keyword) + "&type=1&offset=0&limit=10").ConfigureAwait(false);
+            object root = await LyricHttp.GetJsonAsync("https://music.163.com/api/search/get/web?s=" + LyricHttp.Escape(keyword) + "&type=1&offset=0&limit=10").ConfigureAwait(false);
             var list = new List<LyricCandidateInfo>();
             foreach (object s in (LyricHttp.Get(root, "result", "songs") as object[]) ?? new object[0])
             {
@@ -151,7 +151,7 @@ namespace SnowLyricsApp
 
         public async Task<LyricDocument> DownloadAsync(LyricCandidateInfo c)
         {
-            object root = await LyricHttp.GetJsonAsync("https://music.163.com/api/song/lyric?id=" + LyricHttp.Q(c.Id) + "&lv=1&tv=-1&rv=-1").ConfigureAwait(false);
+            object root = await LyricHttp.GetJsonAsync("https://music.163.com/api/song/lyric?id=" + LyricHttp.Escape(c.Id) + "&lv=1&tv=-1&rv=-1").ConfigureAwait(false);
             var doc = new LyricDocument { Title = c.Title, Artist = c.Artist, Source = Name, Lines = LyricParser.ParseLrc(LyricHttp.Str(root, "lrc", "lyric")) };
             LyricParser.Merge(doc.Lines, LyricParser.ParseLrc(LyricHttp.Str(root, "tlyric", "lyric")), false);
             LyricParser.Merge(doc.Lines, LyricParser.ParseLrc(LyricHttp.Str(root, "romalrc", "lyric")), true);
@@ -165,7 +165,7 @@ namespace SnowLyricsApp
 
         public async Task<List<LyricCandidateInfo>> SearchAsync(string keyword)
         {
-            object root = await LyricHttp.GetJsonAsync("https://lrclib.net/api/search?q=" + LyricHttp.Q(keyword)).ConfigureAwait(false);
+            object root = await LyricHttp.GetJsonAsync("https://lrclib.net/api/search?q=" + LyricHttp.Escape(keyword)).ConfigureAwait(false);
             var list = new List<LyricCandidateInfo>();
             foreach (object r in (root as object[]) ?? new object[0])
             {
@@ -180,7 +180,7 @@ namespace SnowLyricsApp
 
         public async Task<LyricDocument> DownloadAsync(LyricCandidateInfo c)
         {
-            object root = await LyricHttp.GetJsonAsync("https://lrclib.net/api/get/" + LyricHttp.Q(c.Id)).ConfigureAwait(false);
+            object root = await LyricHttp.GetJsonAsync("https://lrclib.net/api/get/" + LyricHttp.Escape(c.Id)).ConfigureAwait(false);
             return new LyricDocument { Title = c.Title, Artist = c.Artist, Source = Name, Lines = LyricParser.ParseLrc(LyricHttp.Str(root, "syncedLyrics")) };
         }
     }

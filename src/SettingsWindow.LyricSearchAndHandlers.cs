@@ -10,7 +10,7 @@ namespace SnowLyricsApp
 {
     public partial class SettingsWindow : Window
     {
-        private sealed partial class CustomCssResetDialog
+        private sealed partial class CssLabDialog
         {
             /// <summary>
             /// Stores the editor text as the custom CSS, saving null as an empty string, then
@@ -26,7 +26,7 @@ namespace SnowLyricsApp
 
         private sealed class CssSnippetContext
         {
-            public CustomCssResetDialog CssHandler;
+            public CssLabDialog CssHandler;
             public string code;
 
             /// <summary>

@@ -576,7 +576,7 @@ namespace SnowLyricsApp
                     // showMessage is false so the outcome is reported in the inline error line. A
                     // null or empty path means nothing was saved, and the dialog stays open for
                     // another try.
-                    string saved = _host.ExportThemeFile_Public(name, showMessage: false);
+                    string saved = _host.ExportThemeFile(name, showMessage: false);
                     if (!string.IsNullOrEmpty(saved))
                     {
                         // Order: record the new name as active, rebuild the pills so the new

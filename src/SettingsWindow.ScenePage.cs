@@ -132,17 +132,17 @@ namespace SnowLyricsApp
 
             // A null mode counts as "Off", and the comparison ignores case, so "off" also reads as
             // disabled.
-            var isAdaptOn3 = !string.Equals(_host.Config.WallpaperAdaptMode ?? "Off", "Off", StringComparison.OrdinalIgnoreCase);
+            var isAdaptOn = !string.Equals(_host.Config.WallpaperAdaptMode ?? "Off", "Off", StringComparison.OrdinalIgnoreCase);
             // Seeds the remembered mode from the saved config so the first re-enable after startup
             // restores it.
-            if (isAdaptOn3) _lastNonOffAdaptMode = _host.Config.WallpaperAdaptMode;
+            if (isAdaptOn) _lastNonOffAdaptMode = _host.Config.WallpaperAdaptMode;
 
             stack.Children.Add(MakeToggleModuleCard(
                 "壁纸智能适配",
                 "自动采样歌词下方壁纸亮度与主色，动态切换天光投影与柔和氛围",
                 wallStack,
                 "eyedropper",
-                isAdaptOn3,
+                isAdaptOn,
                 delegate(bool on)
                 {
                     if (on)

@@ -20,13 +20,13 @@ namespace SnowLyricsApp
 
             // Locking goes through the host's own setter rather than Config, and the summary panel
             // is refreshed because it shows this state.
-            _chkLock = MakeFullSwitchRow("锁定歌词位置（点击穿透）", "开启后鼠标可直接穿透歌词操作桌面，按 Ctrl+Alt+K 随时解锁", delegate(bool v) { _host.SetLockPublic(v); UpdateSummaryAside(); });
+            _chkLock = MakeFullSwitchRow("锁定歌词位置（点击穿透）", "开启后鼠标可直接穿透歌词操作桌面，按 Ctrl+Alt+K 随时解锁", delegate(bool v) { _host.SetLock(v); UpdateSummaryAside(); });
             // The setting is written to Config, then applied and saved. A null message means no
             // notice text is passed.
             _chkTopmost = MakeFullSwitchRow("歌词窗口始终置顶", "保持浮在其他普通窗口上方", delegate(bool v) { _host.Config.Topmost = v; _host.ApplyAndSaveFromSettings(null); UpdateSummaryAside(); });
             _chkAntiWinD = MakeFullSwitchRow("防 Win+D 最小化", "按下显示桌面快捷键时依然保留雪夜歌词", delegate(bool v) { _host.Config.PreventWinDHide = v; _host.ApplyAndSaveFromSettings(null); });
             _chkFullscreenYield = MakeFullSwitchRow("全屏游戏 / 全屏看剧自动避让", "检测到前台独占全屏应用时自动隐藏，退回桌面自动恢复", delegate(bool v) { _host.Config.AutoHideFullscreen = v; _host.ApplyAndSaveFromSettings(null); });
-            _chkStartup = MakeFullSwitchRow("开机自动启动", "登录 Windows 时自动启动 SnowLyrics（不占用 C 盘）", delegate(bool v) { _host.SetStartupEnabledPublic(v); });
+            _chkStartup = MakeFullSwitchRow("开机自动启动", "登录 Windows 时自动启动 SnowLyrics（不占用 C 盘）", delegate(bool v) { _host.SetStartupEnabled(v); });
 
             shieldContent.Children.Add(_chkLock);
             shieldContent.Children.Add(MakeRowDivider());
@@ -89,7 +89,7 @@ namespace SnowLyricsApp
             _btnClearCache = new System.Windows.Controls.Button { Content = "清空歌词缓存", Style = (Style)this.FindResource("DangerButtonStyle") };
             // The cache stats are re-read after clearing, so the count, size, button state and
             // hint update at once.
-            _btnClearCache.Click += delegate(object s, System.Windows.RoutedEventArgs e) { _host.ClearCachePublic(); RefreshCacheInfo(); };
+            _btnClearCache.Click += delegate(object s, System.Windows.RoutedEventArgs e) { _host.ClearCache(); RefreshCacheInfo(); };
             System.Windows.Controls.Grid.SetColumn(_btnClearCache, 0);
             cacheActions.Children.Add(_btnClearCache);
 
@@ -337,9 +337,9 @@ namespace SnowLyricsApp
             {
                 // Any state other than Visible, Hidden included, counts as collapsed, so the click
                 // expands it.
-                bool right = content.Visibility != System.Windows.Visibility.Visible;
-                content.Visibility = right ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
-                chev.Text = right ? "▾" : "▸";
+                bool expand = content.Visibility != System.Windows.Visibility.Visible;
+                content.Visibility = expand ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
+                chev.Text = expand ? "▾" : "▸";
             }
         }
         private sealed class SegmentedGroupState
@@ -708,12 +708,12 @@ namespace SnowLyricsApp
                 }
             }
         }
-        private sealed partial class CustomCssResetDialog
+        private sealed partial class CssLabDialog
         {
             public System.Windows.Window dlg;
             public System.Windows.Controls.TextBox editor;
             public SettingsWindow Owner;
-            public CustomCssResetDialog() { }
+            public CssLabDialog() { }
             public void OnDialogLoaded(object ds, EventArgs de) => Owner.ApplyWin11Chrome(dlg);
             public void OnResetClick(object s, System.Windows.RoutedEventArgs e)
             {

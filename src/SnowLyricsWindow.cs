@@ -73,7 +73,7 @@ namespace SnowLyricsApp
                 switch (wParam.ToInt32())
                 {
                     case Win32Helper.HK_TOGGLE_VISIBLE: ToggleVisibility(); break;
-                    case Win32Helper.HK_TOGGLE_LOCK: SetLockPublic(!Config.Locked); break;
+                    case Win32Helper.HK_TOGGLE_LOCK: SetLock(!Config.Locked); break;
                     case Win32Helper.HK_OFFSET_MINUS: AdjustTimeOffset(-0.5); break;
                     case Win32Helper.HK_OFFSET_PLUS: AdjustTimeOffset(0.5); break;
                 }
@@ -125,7 +125,7 @@ namespace SnowLyricsApp
             else if (!show && IsVisible) Hide();
         }
 
-        public void SetLockPublic(bool locked)
+        public void SetLock(bool locked)
         {
             Config.Locked = locked;
             ApplyAndSaveFromSettings(locked ? "已锁定 · 鼠标穿透" : "已解锁 · 可拖动");
@@ -176,7 +176,7 @@ namespace SnowLyricsApp
             catch { return false; }
         }
 
-        public void SetStartupEnabledPublic(bool enabled)
+        public void SetStartupEnabled(bool enabled)
         {
             try
             {
@@ -217,10 +217,10 @@ namespace SnowLyricsApp
 
         public List<string> GetSavedPresetNames() => ThemePresets.SavedNames(PresetsDir);
 
-        public bool SaveCurrentAsPreset(string name) => !string.IsNullOrEmpty(ExportThemeFile_Public(name, false));
+        public bool SaveCurrentAsPreset(string name) => !string.IsNullOrEmpty(ExportThemeFile(name, false));
 
         /// <summary>导出到 presets/名称.snowtheme，返回路径；名称无效或写入失败返回 null。</summary>
-        public string ExportThemeFile_Public(string name, bool showMessage)
+        public string ExportThemeFile(string name, bool showMessage)
         {
             string path = null;
             try { path = ThemePresets.Export(Config, name, PresetsDir); } catch { }
@@ -305,7 +305,7 @@ namespace SnowLyricsApp
 
         public Tuple<int, double> GetCacheStats() => _engine.Cache.Stats();
 
-        public void ClearCachePublic()
+        public void ClearCache()
         {
             _engine.Cache.Clear();
             ShowNotice("已清空歌词缓存");

@@ -42,7 +42,7 @@ namespace SnowLyricsApp
         {
             DefViewOwnerFinder finder = new DefViewOwnerFinder();
             IntPtr progman = Win32Helper.FindWindow("Progman", null);
-            IntPtr pHandle = IntPtr.Zero;
+            IntPtr workerW = IntPtr.Zero;
             finder.defViewOwner = IntPtr.Zero;
             Win32Helper.EnumWindows(new Win32Helper.EnumWindowsProc(finder.CheckDefViewWindow), IntPtr.Zero);
 
@@ -50,15 +50,15 @@ namespace SnowLyricsApp
             {
                 // With a zero parent, FindWindowEx searches top-level windows that follow
                 // defViewOwner in z-order.
-                pHandle = Win32Helper.FindWindowEx(IntPtr.Zero, finder.defViewOwner, "WorkerW", null);
-                if (pHandle != IntPtr.Zero && Win32Helper.IsWindowVisible(pHandle)) return pHandle;
-                pHandle = Win32Helper.FindWindowEx(finder.defViewOwner, IntPtr.Zero, "WorkerW", null);
-                if (pHandle != IntPtr.Zero && Win32Helper.IsWindowVisible(pHandle)) return pHandle;
+                workerW = Win32Helper.FindWindowEx(IntPtr.Zero, finder.defViewOwner, "WorkerW", null);
+                if (workerW != IntPtr.Zero && Win32Helper.IsWindowVisible(workerW)) return workerW;
+                workerW = Win32Helper.FindWindowEx(finder.defViewOwner, IntPtr.Zero, "WorkerW", null);
+                if (workerW != IntPtr.Zero && Win32Helper.IsWindowVisible(workerW)) return workerW;
             }
             if (progman != IntPtr.Zero)
             {
-                IntPtr tryGen = Win32Helper.FindWindowEx(progman, IntPtr.Zero, "WorkerW", null);
-                if (tryGen != IntPtr.Zero && Win32Helper.IsWindowVisible(tryGen)) return tryGen;
+                IntPtr progmanWorkerW = Win32Helper.FindWindowEx(progman, IntPtr.Zero, "WorkerW", null);
+                if (progmanWorkerW != IntPtr.Zero && Win32Helper.IsWindowVisible(progmanWorkerW)) return progmanWorkerW;
                 return progman;
             }
             return IntPtr.Zero;
