@@ -260,20 +260,16 @@ namespace SnowLyricsApp
             // True when the theme is "Custom" or non-blank custom CSS exists. Whitespace-only CSS
             // counts as none.
             bool hasCustomTheme = _host.Config.Theme == "Custom" || !string.IsNullOrWhiteSpace(_host.Config.CustomCss);
-            Border outerAdvSection;
-            TextBlock badgeLblRef;
             var advSectionCard = MakeCollapsibleSection(
                 "高级调色与皮肤工程（HEX / 渐变 / CSS）",
                 "已自定义",
                 advRoot,
                 hasCustomTheme,
-                out outerAdvSection,
-                out badgeLblRef);
+                out _advCustomBadgePill,
+                out _advCustomBadgeText);
             
-            // The badge references have to be stored before UpdateAdvCustomBadge runs, because
-            // that method works on these fields.
-            _advCustomBadgePill = outerAdvSection;
-            _advCustomBadgeText = badgeLblRef;
+            // The badge references are stored by the call above before UpdateAdvCustomBadge runs,
+            // because that method works on these fields.
             UpdateAdvCustomBadge();
 
             paletteContent.Children.Add(advSectionCard);

@@ -94,7 +94,7 @@ namespace SnowLyricsApp
                     {
                         new GradientStop(haloC, 0.0),
                         new GradientStop(Color.FromArgb((byte)(haloC.A / 2), haloC.R, haloC.G, haloC.B), 0.55),
-                        new GradientStop(Color.FromArgb((byte)0, haloC.R, haloC.G, haloC.B), 1.0)
+                        new GradientStop(Color.FromArgb(0, haloC.R, haloC.G, haloC.B), 1.0)
                     }
                 };
                 // The halo colour is read once, unlike the other layers, which use resource
@@ -372,12 +372,11 @@ namespace SnowLyricsApp
             s.Children.Add(descTb);
 
             var btn = new Button { Content = "一键应用", Padding = new Thickness(12, 5, 12, 5), HorizontalAlignment = HorizontalAlignment.Left };
-            string pName = presetName;
             btn.Click += (_, _2) =>
             {
                 // The card states are refreshed after applying, so they read the configuration the
                 // apply left behind.
-                _host.ApplyBuiltInTheme(pName);
+                _host.ApplyBuiltInTheme(presetName);
                 UpdateRecommendedCardStates();
             };
             s.Children.Add(btn);

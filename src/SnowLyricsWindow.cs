@@ -192,8 +192,7 @@ namespace SnowLyricsApp
         /// <summary>恢复默认配置，窗口位置保留。</summary>
         public void ResetAllDefaults()
         {
-            var fresh = new AppConfig { Left = Config.Left, Top = Config.Top };
-            Config = fresh;
+            Config = new AppConfig { Left = Config.Left, Top = Config.Top };
             ApplyAndSaveFromSettings("已恢复默认配置");
         }
 

@@ -170,7 +170,7 @@ namespace SnowLyricsApp
                                         // If PrintWindow fails, the window's own DC is copied
                                         // instead. Either way ok must be true before the pixels
                                         // are read.
-                                        ok = Win32Helper.PrintWindow(wallpaper, hdc, (uint)Win32Helper.PW_RENDERFULLCONTENT);
+                                        ok = Win32Helper.PrintWindow(wallpaper, hdc, Win32Helper.PW_RENDERFULLCONTENT);
                                         if (!ok)
                                         {
                                             IntPtr wdc = Win32Helper.GetDC(wallpaper);

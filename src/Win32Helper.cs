@@ -60,7 +60,6 @@ namespace SnowLyricsApp
         /// </summary>
         public static void DisableWin11BorderAndShadow(IntPtr hwnd)
         {
-            const int GWL_STYLE = -16;
             int style = GetWindowLong(hwnd, GWL_STYLE);
             style &= ~(WS_BORDER | WS_DLGFRAME | WS_THICKFRAME);
             SetWindowLong(hwnd, GWL_STYLE, style);
